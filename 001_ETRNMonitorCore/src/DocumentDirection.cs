@@ -1,0 +1,10 @@
+namespace ETRNMonitor.Core;
+
+public enum DocumentDirection
+{
+    /// <summary>
+    /// Direction of a document relative to this participant.
+    /// </summary>
+    Incoming,
+    Outgoing,
+}
