@@ -6,6 +6,11 @@ namespace ETRNMonitor.Core;
 // и сводный «Титул 9 (прочие)» для всех остальных КНД из опроса.
 public sealed record TitleStageDefinition(int Number, string Knd, string Caption, bool Required);
 
+/// <summary>
+/// One stage row as Build reports it: the definition plus whether a title is present, its status and stage name.
+/// </summary>
+public sealed record TitleStageSnapshot(int Number, string Knd, string Caption, bool Required, bool Present, string? Status, string? StageName);
+
 public static class TitlePipeline
 {
     public static readonly IReadOnlyList<TitleStageDefinition> KnownStages =

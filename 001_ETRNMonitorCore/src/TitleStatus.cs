@@ -8,4 +8,5 @@ public enum TitleStatus
     Present,
     Rejected,
     Unknown,
+    Missing,
 }

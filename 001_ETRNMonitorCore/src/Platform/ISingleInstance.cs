@@ -24,3 +24,11 @@ public interface ISingleInstance : IDisposable
     /// </summary>
     event EventHandler<ActivationRequestedEventArgs>? ActivationRequested;
 }
+
+/// <summary>
+/// Carries the activation request that a repeated launch passed on through SignalExistingInstance.
+/// </summary>
+public sealed class ActivationRequestedEventArgs(NotificationActivationPayload payload) : EventArgs
+{
+    public NotificationActivationPayload Payload { get; } = payload;
+}
