@@ -50,7 +50,7 @@ public static class ShipmentPath
         IReadOnlyList<Document> documents,
         IReadOnlyList<Title> titles,
         IReadOnlyList<EtrnEvent>? events = null,
-        IReadOnlyDictionary<(Guid ConnectionId, string ProviderId), DateTimeOffset>? seenChains = null,
+        IReadOnlyDictionary<(Guid ConnectionId, string JourneyId), DateTimeOffset>? seenChains = null,
         string? licenseProfile = null)
     {
         ArgumentNullException.ThrowIfNull(documents);
@@ -741,7 +741,7 @@ public static class ShipmentPath
         IReadOnlyList<Document> members,
         IReadOnlyDictionary<(Guid ConnectionId, string ExternalId), int> chainMembership,
         IReadOnlyDictionary<(Guid ConnectionId, string ExternalId), DateTimeOffset> eventTimes,
-        IReadOnlyDictionary<(Guid ConnectionId, string ProviderId), DateTimeOffset>? seenChains,
+        IReadOnlyDictionary<(Guid ConnectionId, string JourneyId), DateTimeOffset>? seenChains,
         string journeyId)
     {
         var scoped = members.Where(item => CountsTowardChain(item, chainMembership)).ToArray();
@@ -784,7 +784,7 @@ public static class ShipmentPath
         IReadOnlyDictionary<(Guid, string), DateTimeOffset> eventTimes,
         IReadOnlyDictionary<(Guid, string), DateTimeOffset> earliestEvents,
         IReadOnlyDictionary<(Guid ConnectionId, string ExternalId), int> chainMembership,
-        IReadOnlyDictionary<(Guid ConnectionId, string ProviderId), DateTimeOffset>? seenChains)
+        IReadOnlyDictionary<(Guid ConnectionId, string JourneyId), DateTimeOffset>? seenChains)
     {
         var primary = PickPrimary(members);
         var stages = BuildStages(members, titlesByDoc, eventTimes);
