@@ -7,7 +7,8 @@ namespace ETRNMonitor.Core;
 public sealed record TitleStageDefinition(int Number, string Knd, string Caption, bool Required);
 
 /// <summary>
-/// One stage row as Build reports it: the definition plus whether a title is present, its status and stage name.
+/// One stage row as Build reports it: the definition plus whether a title is present, its status
+/// and its stage name.
 /// </summary>
 public sealed record TitleStageSnapshot(int Number, string Knd, string Caption, bool Required, bool Present, string? Status, string? StageName);
 

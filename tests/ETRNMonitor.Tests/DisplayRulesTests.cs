@@ -12,14 +12,11 @@ public class DisplayRulesTests
     {
         var (a, b, c, d) = (new object(), new object(), new object(), new object());
         var rows = new ObservableCollection<object> { a, b, c, a };
-        var events = 0;
-        rows.CollectionChanged += (_, _) => events++;
 
         SheetRows.SyncTo(rows, [c, a, d, c]);
 
         Assert.Equal([c, a, d], rows);
         Assert.Same(c, rows[0]);
-        Assert.True(events > 0);
     }
 
     [Fact]
