@@ -1434,6 +1434,9 @@ public static class ShipmentPath
             stage.IsLastSibling = isLast;
             stage.IsNested = depth > 0;
             stage.Guides = guides;
+            stage.TreePrefix = TreePrefix(Enumerable.Range(0, depth)
+                .Select(level => AncestorAt(stages, index, level))
+                .Select(anchor => anchor >= 0 && !stages[anchor].IsLastSibling).ToArray(), isLast, depth);
             stage.IsCurrent = false;
         }
 

@@ -270,6 +270,7 @@ public class RegisterTests
         Assert.Equal([true, true, false, false, false], chain.Select(stage => stage.HasChildren));
         Assert.Equal([true, true, false, false, true], chain.Select(stage => stage.IsLastSibling));
         Assert.Equal([false], chain[2].Guides);
+        Assert.Equal(["", "   └ ", "      ├ ", "      ├ ", "      └ "], chain.Select(stage => stage.TreePrefix));
         Assert.True(chain[^1].IsCurrent);
         Assert.False(chain[0].IsNested);
         Assert.Equal(1, row.PathStages[1].Depth);
