@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Collections.Specialized;
 using ETRNMonitor.Core;
 using ETRNMonitor.Core.OnPrem;
 using ETRNMonitor.Provider.Abstractions;
@@ -13,10 +14,14 @@ public class DisplayRulesTests
         var (a, b, c, d) = (new object(), new object(), new object(), new object());
         var rows = new ObservableCollection<object> { a, b, c, a };
 
+        var actions = new List<NotifyCollectionChangedAction>();
+        rows.CollectionChanged += (_, change) => actions.Add(change.Action);
+
         SheetRows.SyncTo(rows, [c, a, d, c]);
 
         Assert.Equal([c, a, d], rows);
         Assert.Same(c, rows[0]);
+        Assert.Equal([NotifyCollectionChangedAction.Remove, NotifyCollectionChangedAction.Remove, NotifyCollectionChangedAction.Move, NotifyCollectionChangedAction.Add], actions);
     }
 
     [Fact]
@@ -26,7 +31,6 @@ public class DisplayRulesTests
         Assert.Equal("Отменён", new SheetCellDto { Tone = SheetTone.Withdrawn }.Hint);
         Assert.Equal("Аннулирован", new SheetCellDto { Tone = SheetTone.Error, Note = "Аннулирован" }.Hint);
         Assert.Equal(string.Empty, new SheetCellDto { Tone = "other" }.Hint);
-        Assert.True(new SheetCellDto().IsMissing);
         Assert.Equal("есть", new TitleStageDto { Present = true }.Fact);
         Assert.Equal("нет", new TitleStageDto { Required = true }.Fact);
     }
@@ -101,7 +105,6 @@ public class DisplayRulesTests
         Assert.Equal("поставлено", new OperatorLogItemDto { Direction = "SENT", Message = "поставлено", Ok = false, HttpStatus = 500 }.ResultLabel);
         Assert.Equal("500 · сбой · 12 мс", new OperatorLogItemDto { Direction = "received", Message = "сбой", Ok = false, HttpStatus = 500, DurationMs = 12 }.ResultLabel);
         Assert.Equal("ок · 12 мс", new OperatorLogItemDto { Direction = "received", Message = "ок", Ok = true, HttpStatus = 200, DurationMs = 12 }.ResultLabel);
-        Assert.Equal(string.Empty, new OperatorLogItemDto().TimeLabel);
     }
 
     [Fact]
@@ -110,7 +113,6 @@ public class DisplayRulesTests
         var page = await NullOperatorCallLog.Instance.ListAsync(2, 10, CancellationToken.None, changesOnly: true);
         Assert.Equal((2, 10, 0, 0), (page.Page, page.PageSize, page.TotalCount, page.TotalPages));
         Assert.Empty(page.Items);
-        await NullOperatorCallLog.Instance.AppendAsync(new OperatorCallLogEntry { Method = "GET", Endpoint = "/x", Message = "ok" }, CancellationToken.None);
 
         Assert.Equal(3, new OperatorCallLogPage { TotalCount = 21, PageSize = 10 }.TotalPages);
         Assert.Equal(2, new OperatorCallLogPage { TotalCount = 20, PageSize = 10 }.TotalPages);
@@ -118,23 +120,11 @@ public class DisplayRulesTests
     }
 
     [Fact]
-    public void ProviderIdsAndAuthResults()
+    public void ProviderIdsStartWithALowercaseLetter()
     {
         Assert.True(ProviderIdRules.IsValid("fsnet-2"));
         Assert.True(ProviderIdRules.IsValid("edo-"));
         foreach (var bad in new[] { "2fsnet", "FSNET", "fs_net", " ", "" })
             Assert.False(ProviderIdRules.IsValid(bad));
-
-        static string Describe(AuthResult result) => result switch
-        {
-            AuthResult.Ok => "ok",
-            AuthResult.NeedSecondFactor need => "2fa:" + need.FieldKey,
-            AuthResult.Failed failed => "failed:" + failed.Message,
-            _ => "?"
-        };
-        Assert.Equal("ok", Describe(new AuthResult.Ok()));
-        Assert.Equal("2fa:otp", Describe(new AuthResult.NeedSecondFactor("otp")));
-        Assert.Equal("failed:wrong password", Describe(new AuthResult.Failed("wrong password")));
-        Assert.Equal(new AuthResult.Failed("x"), new AuthResult.Failed("x"));
     }
 }

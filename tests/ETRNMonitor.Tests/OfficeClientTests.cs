@@ -115,13 +115,14 @@ public class OfficeClientTests
 
         // A change notice pulls from the watermark; a known row is updated in place.
         var known = feed.Documents[1];
-        gateway.Batches.Enqueue(Batch(false, 20, [Row("O1", 30, "Заказ 1")], [Event("ev2", 2, notify: true), Event("ev3", 25)]));
+        // Of the events only the new ones notify, in OccurredAt order; repeated ev1 and ev2 do not.
+        gateway.Batches.Enqueue(Batch(false, 20, [Row("O1", 30, "Заказ 1")], [Event("ev3", 25), Event("ev1", 1), Event("ev2", 2, notify: true), Event("ev4", 22)]));
         gateway.RaiseChanged();
         Assert.Equal([null, T0.AddMinutes(10)], gateway.Requests);
         Assert.Same(known, feed.Documents[0]);
         Assert.Equal("Заказ 1", known.Number);
-        Assert.Equal(["ev3"], updates[^1].NewEvents.Select(item => item.EventId));
-        Assert.Equal(3, feed.Events.Count);
+        Assert.Equal(["ev4", "ev3"], updates[^1].NewEvents.Select(item => item.EventId));
+        Assert.Equal(4, feed.Events.Count);
         Assert.Equal(T0.AddMinutes(20), feed.Watermark);
 
         // Nothing new: no Updated, and an older server time leaves the watermark.

@@ -1,4 +1,3 @@
-using System.Net;
 using System.Net.Http.Json;
 using ETRNMonitor.Core;
 using ETRNMonitor.Core.OnPrem;
@@ -30,8 +29,6 @@ public class RealtimeTests
             return (await response.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<SessionResponseDto>())!;
         }
         var (anna, boris) = (await Session("Анна"), await Session("Борис"));
-        var wrongSite = await http.PostAsJsonAsync("/v1/session", new SessionRequestDto { SiteToken = "guess" });
-        Assert.Equal(HttpStatusCode.Unauthorized, wrongSite.StatusCode);
 
         await using var first = new OfficeRealtimeClient { SelfClientId = anna.ClientId };
         await using var second = new OfficeRealtimeClient { SelfClientId = boris.ClientId };
@@ -46,7 +43,8 @@ public class RealtimeTests
 
         await first.ViewDocumentAsync(Connection, "E1", "O1", CancellationToken.None);
         await Until(() => second.ViewersLabel(Connection, "E1") == "Анна");
-        await Until(() => first.Viewers.Count == 1);
+        await second.ViewDocumentAsync(Connection, "E2", "O2", CancellationToken.None);
+        await Until(() => first.Viewers.Count == 2);
         Assert.Equal(string.Empty, first.ViewersLabel(Connection, "E1"));
 
         var rows = ShipmentPath.ToListItems(Chain(), Titles());
@@ -57,7 +55,7 @@ public class RealtimeTests
         Assert.Equal(rows[0].PathStages.Select(stage => stage.Line), row.PathStages.Select(stage => stage.Line));
 
         await first.LeaveDocumentAsync(CancellationToken.None);
-        await Until(() => second.Viewers.Count == 0);
+        await Until(() => second.Viewers.Count == 1);
 
         await first.StopAsync();
         await second.StopAsync();

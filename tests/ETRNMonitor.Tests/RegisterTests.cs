@@ -292,9 +292,11 @@ public class RegisterTests
         var titles = Titles().Append(Title("E1", "1110339", 9, signer: "Второй")).Append(Title("E1", "1115555", 5)).Append(Title("E1", "1116666", 6)).Append(Title("E1", " ", 7)).ToArray();
         titles[1].Status = TitleStatus.Rejected;
         titles[1].StageName = "Принят водителем";
+        titles[3].StageName = "Второй с тем же КНД";
         var stages = TitlePipeline.Build(titles);
 
         Assert.Equal(9, stages.Count);
+        Assert.Equal(new TitleStageSnapshot(1, "1110339", "Титул 1", true, true, "Present", null), stages[0]);
         Assert.Equal(new TitleStageSnapshot(2, "1110340", "Титул 2", true, true, "Rejected", "Принят водителем"), stages[1]);
         Assert.Equal(new TitleStageSnapshot(4, "1110342", "Титул 4", true, false, null, null), stages[3]);
         Assert.Equal(new TitleStageSnapshot(9, "1115555, 1116666", "Титул 9 (прочие)", false, true, "Present", null), stages[8]);
