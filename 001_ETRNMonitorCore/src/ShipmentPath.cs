@@ -129,7 +129,7 @@ public static class ShipmentPath
         {
             var byDate = candidates.Where(item => item.Date == date).ToArray();
             if (byDate.Length > 0) candidates = byDate;
-            else if (candidates.Length != 1) return null;
+            else if (candidates.Length != 1 || candidates[0].Date is not null) return null;
         }
 
         // A non-cancelled order is preferred over a cancelled one, then the most recently updated.
@@ -487,7 +487,7 @@ public static class ShipmentPath
         // assignment.
         foreach (var cluster in unmatched.GroupBy(receipt => FindAssignment(receipt, assignments)?.ExternalId ?? string.Empty, StringComparer.Ordinal))
         {
-            var clusterOrders = orders.Where(order => string.Equals(FindAssignment(order, assignments)?.ExternalId, cluster.Key, StringComparison.Ordinal)).ToArray();
+            var clusterOrders = orders.Where(order => string.Equals(FindAssignment(order, assignments)?.ExternalId ?? string.Empty, cluster.Key, StringComparison.Ordinal)).ToArray();
             if (clusterOrders.Length == 0) continue;
             var receiptsInCluster = cluster.ToArray();
             // With one receipt, or one order, every receipt is mapped to every order in the

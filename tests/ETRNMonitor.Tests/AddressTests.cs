@@ -124,5 +124,6 @@ public class AddressTests
         Assert.False(Parses($$"""{"v":1,"kind":"announce","product":"ETRN Monitor","hostId":"{{hostId}}","port":0}"""));
         Assert.False(Parses($$"""{"v":1,"kind":"hello","product":"ETRN Monitor","hostId":"{{hostId}}"}"""));
         Assert.False(Parses("{not json"));
+        Assert.False(Parses($$"""{"v":1,"kind":"query","product":null,"hostId":"{{hostId}}"}"""));
     }
 }

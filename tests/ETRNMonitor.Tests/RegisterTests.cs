@@ -157,6 +157,10 @@ public class RegisterTests
         Assert.Equal("2", rows.Single(row => row.JourneyId == "O1").Receipt!.Text);
         Assert.Equal("1", rows.Single(row => row.JourneyId == "O2").Receipt!.Text);
         Assert.All(rows, row => Assert.Equal("П-9", row.Assignment.Text));
+
+        // A receipt with no link at all joins the order that has no assignment either.
+        var lone = Assert.Single(ShipmentPath.ToListItems([Doc("O9", DocumentKinds.TransportOrder, "99", code: 7), Doc("R9", DocumentKinds.ForwarderReceipt, "9")], []));
+        Assert.Equal(("O9", "9"), (lone.JourneyId, lone.Receipt!.Text));
     }
 
     [Fact]
@@ -231,6 +235,7 @@ public class RegisterTests
         Assert.Equal("O2", ShipmentPath.FindBasisOrder(waybill, "101", april, [Order("O1", "101", march), Order("O2", "101", april)])!.ExternalId);
         Assert.Null(ShipmentPath.FindBasisOrder(waybill, "101", new DateOnly(2026, 5, 1), [Order("O1", "101", march), Order("O2", "101", april)]));
         Assert.Equal("O1", ShipmentPath.FindBasisOrder(waybill, "101", new DateOnly(2026, 5, 1), [Order("O1", "101", null)])!.ExternalId);
+        Assert.Null(ShipmentPath.FindBasisOrder(waybill, "101", april, [Order("O1", "101", march)]));
         Assert.Equal("O1", ShipmentPath.FindBasisOrder(waybill, "101", null, [Order("O1", "101", march), Order("O2", "101", march, minute: 9, cancelled: true)])!.ExternalId);
     }
 

@@ -136,7 +136,7 @@ public class SheetRowTests
         row.PropertyChanged += (_, args) => changed.Add(args.PropertyName);
         List<string?> After(Action change) { changed.Clear(); change(); return [.. changed]; }
 
-        Assert.Equal(["Number", "Caption", "PopupTitle"], After(() => row.Number = "5"));
+        Assert.Equal(["Number", "Caption", "PopupTitle", "PathLabel"], After(() => row.Number = "5"));
         Assert.Equal(["PathStages", "PathLabel", "ProblemStages", "HasProblems"], After(() => row.PathStages = [new PathStageDto { ProblemKind = "error" }]));
         Assert.True(row.HasProblems);
         Assert.Equal(["RelatedObjects", "PathLabel", "PopupTitle", "CabinetLinkLabel"], After(() => row.RelatedObjects = [new RelatedObjectDto { Kind = "transport_order" }]));

@@ -308,11 +308,11 @@ public sealed class PathStageDto
             string? when = ProblemAt is { } at && at != default
                 ? at.ToOffset(TimeSpan.FromHours(3)).ToString("dd.MM.yy HH:mm")
                 : null;
-            // A whitespace-only actor with no time falls through and returns an empty string after
-            // Trim, so HasProblemActor stays false.
+            // A whitespace-only actor counts as absent: the time alone is shown, and with no time
+            // the caption is empty, so HasProblemActor stays false.
             if (!string.IsNullOrWhiteSpace(ProblemActor) && when is not null)
                 return ProblemActor!.Trim() + ", " + when;
-            return ProblemActor?.Trim() ?? when ?? string.Empty;
+            return (string.IsNullOrWhiteSpace(ProblemActor) ? when : ProblemActor.Trim()) ?? string.Empty;
         }
     }
 

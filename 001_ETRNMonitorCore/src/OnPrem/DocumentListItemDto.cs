@@ -108,7 +108,7 @@ namespace ETRNMonitor.Core.OnPrem
 
         public event PropertyChangedEventHandler? PropertyChanged;
 
-        public string? Number { get => _number; set => Set(ref _number, value, nameof(Caption), nameof(PopupTitle)); }
+        public string? Number { get => _number; set => Set(ref _number, value, nameof(Caption), nameof(PopupTitle), nameof(PathLabel)); }
         public DateOnly? Date { get => _date; set => Set(ref _date, value, nameof(DateLabel)); }
         public string? OurInn { get => _ourInn; set => Set(ref _ourInn, value); }
         public string Counterparty { get => _counterparty; set => Set(ref _counterparty, value, nameof(Caption)); }

@@ -73,7 +73,7 @@ public static class HostLocatorProtocol
             message = JsonSerializer.Deserialize<Message>(utf8, Json);
             return message is { V: Version }
                 && message.HostId != Guid.Empty
-                && message.Product.Contains("ETRN", StringComparison.OrdinalIgnoreCase)
+                && message.Product?.Contains("ETRN", StringComparison.OrdinalIgnoreCase) == true
                 && (IsQuery(message) || IsAnnounce(message));
         }
         catch (JsonException)
