@@ -155,6 +155,7 @@ public sealed class HostProcessController : IHostProcessController
             WorkingDirectory = Path.GetDirectoryName(path) ?? AppContext.BaseDirectory,
         };
 
-        return Process.Start(startInfo) is not null;
+        using var process = Process.Start(startInfo);
+        return process is not null;
     }
 }
