@@ -346,23 +346,23 @@ public static class ShipmentPath
                 usedAssignments.Add(assignment.ExternalId);
             var live = orderEtrns.Where(document => !Document.IsCancellation(document)).ToArray();
             var cancelled = orderEtrns.Where(Document.IsCancellation).ToArray();
-            // displayEtrns holds the e-waybills that each get a chain of their own. With live ones
+            // splitEtrns holds the e-waybills that each get a chain of their own. With live ones
             // present, each cancelled one is split off. With none live, cancelled ones are split
             // only when there are two or more; a single cancelled e-waybill stays inside the order
             // chain.
-            var displayEtrns = live.Length > 0 ? cancelled : cancelled.Length > 1 ? cancelled : Array.Empty<Document>();
-            // displayCancelled is what goes into the order's own chain: the live e-waybills, or
+            var splitEtrns = live.Length > 0 ? cancelled : cancelled.Length > 1 ? cancelled : Array.Empty<Document>();
+            // orderChainEtrns is what goes into the order's own chain: the live e-waybills, or
             // all cancelled ones when none is live. It is empty when the cancelled ones were split
             // off. For example, 2 live and 1 cancelled gives one chain with the 2 live, plus a
             // chain for the cancelled one.
-            var displayCancelled = displayEtrns.Length > 0 && live.Length == 0 ? Array.Empty<Document>() : live.Length > 0 ? live : cancelled;
+            var orderChainEtrns = splitEtrns.Length > 0 && live.Length == 0 ? Array.Empty<Document>() : live.Length > 0 ? live : cancelled;
 
             // The order chain is still added when it holds no e-waybill at all, so an order
             // without e-waybills still gets a row.
-            if (displayCancelled.Length > 0 || displayEtrns.Length == 0)
-                chains.Add(OrderGroup(orderAssignments, order, displayCancelled, orderReceipts));
+            if (orderChainEtrns.Length > 0 || splitEtrns.Length == 0)
+                chains.Add(OrderGroup(orderAssignments, order, orderChainEtrns, orderReceipts));
 
-            foreach (var document in displayEtrns)
+            foreach (var document in splitEtrns)
                 chains.Add(OrderGroup(orderAssignments, order, new[] { document }, orderReceipts));
         }
 

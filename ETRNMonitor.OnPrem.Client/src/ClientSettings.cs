@@ -22,7 +22,7 @@ public sealed class ClientSettings
         => OnPremUri.TryParseHostBase(HostUrl, out _) || (HostId is { } hostId && hostId != Guid.Empty);
 
     public Uri ResolveHostUrl()
-        => OnPremUri.TryParseHostBase(HostUrl, out var locked)
-            ? locked
+        => OnPremUri.TryParseHostBase(HostUrl, out var uri)
+            ? uri
             : throw new InvalidOperationException("Укажите URL хоста в настройках.");
 }

@@ -90,14 +90,14 @@ public sealed class OfficeRealtimeClient : IOfficeRealtimeClient, IAsyncDisposab
 
     public async Task StopAsync()
     {
-        var c = _connection;
-        if (c is null) return;
+        var connection = _connection;
+        if (connection is null) return;
         // Cleared before disposing so the Closed and Reconnected handlers of this connection see
         // it as stale.
         _connection = null;
         try
         {
-            await c.DisposeAsync();
+            await connection.DisposeAsync();
         }
         catch (Exception)
         {
