@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Security.Cryptography;
 using System.Text.Json;
+using ETRNMonitor.Core.OnPrem;
 using ETRNMonitor.Core.Platform;
 
 namespace ETRNMonitor.OnPrem.Client;
@@ -31,7 +32,7 @@ public sealed class JsonClientSettingsStore(
     private readonly string _secretKey = secretKey;
 
     public JsonClientSettingsStore(IAppDataPaths paths, ISecretStore secrets)
-        : this(paths, secrets, ClientFileName, "site-token")
+        : this(paths, secrets, ClientFileName, OnPremSecretKeys.SiteToken)
     {
     }
 

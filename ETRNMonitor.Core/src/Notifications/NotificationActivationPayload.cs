@@ -1,5 +1,3 @@
-using System.Globalization;
-
 namespace ETRNMonitor.Core.Notifications;
 
 /// <summary>
@@ -186,7 +184,6 @@ public sealed record NotificationActivationPayload
             result[key] = value;
         }
 
-        _ = CultureInfo.InvariantCulture;
         return result;
     }
 

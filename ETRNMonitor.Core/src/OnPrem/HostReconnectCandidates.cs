@@ -13,8 +13,8 @@ public static class HostReconnectCandidates
     {
         var result = new List<Uri>();
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        // Fallback port when the configured URL does not parse: DefaultPort - 1, i.e. 7431.
-        var defaultPort = HostLocatorProtocol.DefaultPort - 1;
+        // Fallback port when the configured URL does not parse.
+        var defaultPort = OnPremUri.DefaultPort;
         if (OnPremUri.TryParseHostBase(hostUrl, out var configured))
         {
             defaultPort = configured!.Port;
