@@ -3,7 +3,7 @@ namespace ETRNMonitor.Provider.Abstractions;
 /// <summary>
 /// Everything the UI needs to build an "Add source/destination" form for a provider and know whether a
 /// given route combination is even possible (Destination Transliteration / Path Mapping are contextual,
-/// rendered only when <c>Destination.ProviderId</c> matches <see cref="Id"/> — docs/PROVIDER-CONTRACT.md:335-339).
+/// rendered only when <c>Destination.ProviderId</c> matches <see cref="Id"/>).
 /// </summary>
 public sealed record ProviderManifest
 {

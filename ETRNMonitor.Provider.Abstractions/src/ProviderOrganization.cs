@@ -7,7 +7,7 @@ namespace ETRNMonitor.Provider.Abstractions;
 /// Moved out of the FSNET schema codegen into the abstractions library: it is a pure business
 /// reference with no schema types in it, and
 /// <c>ISourceConnector.EnumerateOrganizationsAsync</c> is a provider-neutral "enumerate visible
-/// tenants" (docs/PROVIDER-CONTRACT.md §2.1 amendment) — the web layer can use it without taking a dependency on
+/// tenants" — the web layer can use it without taking a dependency on
 /// the generated FSNET schema package.
 /// </remarks>
 /// <param name="Inn">10-digit INN for legal entities, 12-digit INN for individuals.</param>

@@ -27,7 +27,7 @@ public sealed class HostStatusDto
     public string SyncPhase { get; set; } = string.Empty;
     public IReadOnlyList<string> ClientUrls { get; set; } = Array.Empty<string>();
 
-    /// <summary>Admin UI по ssot: адрес прослушивания и порт хоста.</summary>
+    /// <summary>Admin UI: адрес прослушивания и порт хоста.</summary>
     public string ListenAddress { get; set; } = string.Empty;
     public int ListenPort { get; set; }
     public Guid HostId { get; set; }
